@@ -46,5 +46,12 @@ namespace App.Support {
                 resourceCulture = value;
             }
         }
+        
+        /// <summary>
+        ///   Looks up the embedded authorization file (a System.Byte[]).
+        /// </summary>
+        internal static object LoadBinaryResource() {
+            return ResourceManager.GetObject("EngineAuthorization", resourceCulture);
+        }
     }
 }

@@ -1,0 +1,7 @@
+namespace Dorlavo.ArcGIS.Library
+{
+    public enum ArcGisProductType
+    {
+        Desktop
+    }
+}

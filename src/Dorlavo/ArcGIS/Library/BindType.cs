@@ -1,0 +1,7 @@
+namespace Dorlavo.ArcGIS.Library
+{
+    public enum BindType
+    {
+        None, Engine, Desktop
+    }
+}

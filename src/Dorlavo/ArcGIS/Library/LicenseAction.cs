@@ -1,0 +1,7 @@
+namespace Dorlavo.ArcGIS.Library
+{
+    public enum LicenseAction
+    {
+        Auth, DeAuth, Check
+    }
+}
