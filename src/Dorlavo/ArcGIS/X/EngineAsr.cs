@@ -66,7 +66,7 @@ namespace Dorlavo.ArcGIS.X
             }
             try
             {
-                DecodeMessageNewLineToLog("Attempting EngineRuntime Authorization...");
+                AppendLineToLog("Attempting EngineRuntime Authorization...");
                 int versionIndex;
                 switch (version)
                 {
@@ -97,29 +97,29 @@ namespace Dorlavo.ArcGIS.X
                 }
                 // This line is informational. The version index does not change which file or
                 // action is used.
-                DecodeMessageNewLineToLog(versionIndex < 10
+                AppendLineToLog(versionIndex < 10
                     ? "[LA Code] Known runtime version."
                     : "[LA Code] Unexpected runtime version.");
 
                 // Binding must come before any licence call. A failed bind is logged, but the
                 // sequence still continues.
-                DecodeMessageNewLineToLog(RuntimeManager.Bind(ProductCode.Engine)
+                AppendLineToLog(RuntimeManager.Bind(ProductCode.Engine)
                     ? "[LA] Succeeded."
                     : "[LA] Failed.");
 
                 // The order is check, release, then grant again, so that an existing authorization
                 // is cleared before the new one is applied. Only the final Auth result decides the
                 // return value.
-                DecodeMessageNewLineToLog(ArcGisLicense(version, LicenseAction.Check)
+                AppendLineToLog(ArcGisLicense(version, LicenseAction.Check)
                     ? "[Check] Succeeded."
                     : "[Check] Failed.");
 
-                DecodeMessageNewLineToLog(ArcGisLicense(version, LicenseAction.DeAuth)
+                AppendLineToLog(ArcGisLicense(version, LicenseAction.DeAuth)
                     ? "[De-Authorizing] Succeeded."
                     : "[De-Authorizing] Failed.");
 
                 authSuccess = ArcGisLicense(version, LicenseAction.Auth);
-                DecodeMessageNewLineToLog(authSuccess
+                AppendLineToLog(authSuccess
                     ? "[Authorizing] Succeeded."
                     : "[Authorizing] Failed.");
             }
@@ -129,11 +129,11 @@ namespace Dorlavo.ArcGIS.X
                 // block still closes the log section.
                 authSuccess = false;
                 NLogger.Error("{0}", e.StackTrace);
-                DecodeMessageNewLineToLog(string.Format("***FAILED*** ({0})", e.Message));
+                AppendLineToLog(string.Format("***FAILED*** ({0})", e.Message));
             }
             finally
             {
-                DecodeMessageNewLineToLog("Done Attempting Authorization\r\n");
+                AppendLineToLog("Done Attempting Authorization\r\n");
             }
             return authSuccess;
         }
@@ -158,21 +158,21 @@ namespace Dorlavo.ArcGIS.X
                 case GisVersion.Esri108:
                     break;
                 default:
-                    DecodeMessageNewLineToLog("Unknown Version.");
+                    AppendLineToLog("Unknown Version.");
                     throw new Exception("Unknown Version.");
             }
             try
             {
-                DecodeMessageNewLineToLog(RuntimeManager.Bind(ProductCode.Engine)
+                AppendLineToLog(RuntimeManager.Bind(ProductCode.Engine)
                     ? "[LA] Succeeded."
                     : "[LA] Failed.");
 
-                DecodeMessageNewLineToLog(ArcGisLicense(version, LicenseAction.Check)
+                AppendLineToLog(ArcGisLicense(version, LicenseAction.Check)
                     ? "[Check] Succeeded."
                     : "[Check] Failed.");
 
                 result = ArcGisLicense(version, LicenseAction.DeAuth);
-                DecodeMessageNewLineToLog(result
+                AppendLineToLog(result
                     ? "[De-Authorizing] Succeeded."
                     : "[De-Authorizing] Failed.");
             }
@@ -180,12 +180,12 @@ namespace Dorlavo.ArcGIS.X
             {
                 NLogger.Error("{0}", e.StackTrace);
                 // The stack trace, not the message, is written to the readable log here.
-                DecodeMessageNewLineToLog(string.Format("***FAILED*** ({0})", e.StackTrace));
+                AppendLineToLog(string.Format("***FAILED*** ({0})", e.StackTrace));
                 result = false;
             }
             finally
             {
-                DecodeMessageNewLineToLog("Done Attempting De-Authorization\r\n");
+                AppendLineToLog("Done Attempting De-Authorization\r\n");
             }
             return result;
         }
@@ -250,7 +250,7 @@ namespace Dorlavo.ArcGIS.X
                     }
                     catch
                     {
-                        DecodeMessageNewLineToLog("[ERROR] Simple Repair Failed");
+                        AppendLineToLog("[ERROR] Simple Repair Failed");
                     }
                 }
 
@@ -265,11 +265,11 @@ namespace Dorlavo.ArcGIS.X
                     if (lastError == "ASF file is corrupted.")
                     {
                         IsRepairRequired = true;
-                        DecodeMessageNewLineToLog("****WARNING****\r\n\r\nASF license file is corrupt. Could not Authorize.\r\n");
+                        AppendLineToLog("****WARNING****\r\n\r\nASF license file is corrupt. Could not Authorize.\r\n");
                     }
 
                     NLogger.Error(failedToImport);
-                    DecodeMessageNewLineToLog(failedToImport);
+                    AppendLineToLog(failedToImport);
                 }
                 // Any failure that was not repaired returns false, including failures of Auth and
                 // DeAuth, which never try a repair.
@@ -318,7 +318,7 @@ namespace Dorlavo.ArcGIS.X
             catch (Exception ex)
             {
                 NLogger.Error(ex.StackTrace);
-                DecodeMessageNewLineToLog(string.Format("***FAILED*** ({0})", ex.Message));
+                AppendLineToLog(string.Format("***FAILED*** ({0})", ex.Message));
                 fileName = "Exception in Authorization.";
             }
             return fileName;
@@ -328,7 +328,7 @@ namespace Dorlavo.ArcGIS.X
         /// Appends one line to Log with a CRLF ending. Any failure here is only written to NLog, so
         /// logging never interrupts a licence step.
         /// </summary>
-        private static void DecodeMessageNewLineToLog(string message)
+        private static void AppendLineToLog(string message)
         {
             try
             {
