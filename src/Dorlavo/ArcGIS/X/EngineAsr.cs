@@ -336,8 +336,7 @@ namespace Dorlavo.ArcGIS.X
             }
             catch (Exception e)
             {
-                var exception = e;
-                NLogger.Error(exception.Message);
+                NLogger.Error(e.Message);
             }
         }
     }
