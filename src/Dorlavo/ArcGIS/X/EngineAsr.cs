@@ -283,13 +283,13 @@ namespace Dorlavo.ArcGIS.X
         /// byte array, and a non-path message text if writing throws. Callers see both of these as
         /// a missing file.
         /// </summary>
-        private static string GetLocalAsr(GisVersion e)
+        private static string GetLocalAsr(GisVersion version)
         {
             string fileName;
             try
             {
                 object fileData = null;
-                switch (e)
+                switch (version)
                 {
                     case GisVersion.Esri101:
                     case GisVersion.Esri102:
@@ -307,12 +307,12 @@ namespace Dorlavo.ArcGIS.X
                 {
                     // The name under the temp folder is fixed, so each call overwrites the
                     // previous copy.
-                    var asrDirectory = Path.Combine(Path.GetTempPath(), "engine.asr");
-                    File.WriteAllBytes(asrDirectory, (byte[])fileData);
+                    var asrPath = Path.Combine(Path.GetTempPath(), "engine.asr");
+                    File.WriteAllBytes(asrPath, (byte[])fileData);
                     // The path is appended directly to the log, with Environment.NewLine instead
                     // of the \r\n used elsewhere.
-                    Log += string.Format("[File Path] '{0}'{1}", asrDirectory, Environment.NewLine);
-                    fileName = asrDirectory;
+                    Log += string.Format("[File Path] '{0}'{1}", asrPath, Environment.NewLine);
+                    fileName = asrPath;
                 }
             }
             catch (Exception ex)
